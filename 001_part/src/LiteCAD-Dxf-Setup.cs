@@ -29,7 +29,7 @@ static class Setup {
     string testPath=Path.GetFullPath(args[1]); string name=Path.GetFileName(testPath); bool expectExisting=args[0]=="--test-upgrade";
     // Test runs may only target a folder directly under the temp directory with the test prefix.
     // The folder must already exist for an upgrade and must be absent for an install.
-    if(!string.Equals(Path.GetDirectoryName(testPath),Path.GetFullPath(Path.GetTempPath()).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase)||!name.StartsWith("LiteCAD-Setup-Test-",StringComparison.Ordinal)||Directory.Exists(testPath)!=expectExisting) throw new IOException("Invalid isolated test install path.");
+    if(!string.Equals(Path.GetDirectoryName(testPath),Path.GetFullPath(Path.GetTempPath()).TrimEnd(Path.DirectorySeparatorChar),StringComparison.OrdinalIgnoreCase)||!name.StartsWith("LiteCAD-Setup-Test-",StringComparison.Ordinal)||Directory.Exists(testPath)!=expectExisting) throw new IOException("Invalid isolated test install path.");
     if(expectExisting) ReplaceFiles(testPath,null); else InstallFiles(testPath); return 0;
    }
    // The worker waits up to 7 seconds for the parent to exit. ArgumentException means the parent

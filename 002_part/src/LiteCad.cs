@@ -11,6 +11,8 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
+[assembly: System.Reflection.AssemblyFileVersion(ReleaseInfo.FileVersion)]
+
 internal static class LiteCad {
     private const string Title = "轻图 CAD · DXF 版";
     private const string Guard = "Local\\SolreNex.LiteCAD-DXF";
@@ -167,7 +169,7 @@ internal static class LiteCad {
 		return version.ToString(3);
 	}
 	private static string FetchNewestVersion() {
-		HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ManifestUrl);
+		HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("LITECAD_MANIFEST_URL") ?? ManifestUrl);
 		request.Method = "GET"; request.AllowAutoRedirect = false; request.Timeout = 3500; request.ReadWriteTimeout = 2500;
 		request.UseDefaultCredentials = false; request.Credentials = null; request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
 		try {
