@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Versioning;
@@ -76,6 +77,11 @@ public class AppTests {
         Directory.CreateDirectory(Path.GetDirectoryName(edge)!);
         File.WriteAllText(edge, "#!/bin/sh\nfor a; do case \"$a\" in --app=*) curl -s \"${a#--app=}\" > \"$0.page\";; esac; done\n");
         File.SetUnixFileMode(edge, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        // Linux holds a port whose served connections it closed for about a minute: wait for an earlier run's.
+        for (var clock = Stopwatch.StartNew(); ; Thread.Sleep(1000)) {
+            try { var probe = new TcpListener(IPAddress.Loopback, 5218); probe.Start(); probe.Stop(); break; }
+            catch (SocketException) when (clock.ElapsedMilliseconds < 90000) { }
+        }
         Assert.Equal(0, Mono.RunIn(home, Mono.App));
         Assert.Contains("<title>轻图 CAD DXF 版</title>", File.ReadAllText(edge + ".page"));
         Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 5218));
