@@ -46,7 +46,7 @@ public class SetupTests {
         string drawing = Path.Combine(target, "web/drawing.dxf");
         File.WriteAllText(drawing, "0\nEOF\n");
         Assert.Equal(0, Mono.RunIn(home, Path.Combine(target, "Uninstall.exe"), "--uninstall-quiet"));
-        for (var clock = Stopwatch.StartNew(); File.Exists(Path.Combine(target, "web/index.html")) && clock.ElapsedMilliseconds < 30000; Thread.Sleep(200)) { }
+        for (var clock = Stopwatch.StartNew(); Known.Any(name => File.Exists(Path.Combine(target, name))) && clock.ElapsedMilliseconds < 30000; Thread.Sleep(200)) { }
         foreach (string name in Known) Assert.False(File.Exists(Path.Combine(target, name)), name);
         Assert.False(Directory.Exists(Path.Combine(target, "web/assets")));
         Assert.True(File.Exists(drawing));
