@@ -13,14 +13,17 @@ static class Mono {
 
     public static string NewHome() => Directory.CreateTempSubdirectory("litecad-home-").FullName;
 
-    public static Process Start(string exe, string home, (string, string)[] environment, params string[] args) {
+    public static Process Start(string exe, string home, (string, string)[] environment, params string[] args) =>
+        Process.Start(Info(exe, home, environment, args))!;
+
+    static ProcessStartInfo Info(string exe, string home, (string, string)[] environment, string[] args) {
         var info = new ProcessStartInfo("mono") { UseShellExecute = false };
         info.ArgumentList.Add(exe);
         foreach (string arg in args) info.ArgumentList.Add(arg);
         info.Environment["HOME"] = home;
         info.Environment["XDG_DATA_HOME"] = Path.Combine(home, "share");
         foreach (var (name, value) in environment) info.Environment[name] = value;
-        return Process.Start(info)!;
+        return info;
     }
 
     public static int Run(string exe, params string[] args) => RunIn(NewHome(), exe, args);
@@ -29,6 +32,16 @@ static class Mono {
         using var process = Start(exe, home, [], args);
         Assert.True(process.WaitForExit(60000), "still running: " + string.Join(" ", args));
         return process.ExitCode;
+    }
+
+    /// <summary>What a run and the processes it started wrote to stderr, once all of them have ended.</summary>
+    public static string ErrorsIn(string home, string exe, params string[] args) {
+        var info = Info(exe, home, [], args);
+        info.RedirectStandardError = true;
+        using var process = Process.Start(info)!;
+        var errors = process.StandardError.ReadToEndAsync();
+        Assert.True(errors.Wait(60000), "still running: " + string.Join(" ", args));
+        return errors.Result;
     }
 
     public static int FreePort() {

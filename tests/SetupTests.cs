@@ -53,5 +53,14 @@ public class SetupTests {
     }
 
     [Fact]
+    public void UninstallQuiet_WhenItsWorkerFails_ShowsNoMessageBox() {
+        string home = Mono.NewHome(), installed = Install(), target = Path.Combine(home, "share/SolreNex/LiteCAD-DXF");
+        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+        Directory.CreateSymbolicLink(target, installed); // the worker refuses a linked folder; a box would fail or wait here
+        Assert.Equal("", Mono.ErrorsIn(home, Path.Combine(installed, "Uninstall.exe"), "--uninstall-quiet"));
+        Assert.True(File.Exists(Path.Combine(installed, "LiteCAD-DXF.exe")));
+    }
+
+    [Fact]
     public void UnrecognisedArguments_Exit2() => Assert.Equal(2, Mono.Run(Mono.Setup, "--install-everything"));
 }

@@ -21,8 +21,8 @@ static class Setup {
  static readonly Regex Allowed=new Regex(@"^(?:LiteCAD-DXF\.exe|THIRD-PARTY-NOTICES\.txt|web/(?:index\.html|favicon\.ico)|web/assets/(?:[A-Za-z0-9_.-]+\.(?:js|css)|litecad-icon-[A-Za-z0-9_-]+\.svg|litecad-window-[A-Za-z0-9_-]+\.png))$",RegexOptions.CultureInvariant);
  static string Self { get { return Assembly.GetExecutingAssembly().Location; } }
  [STAThread] static int Main(string[] args) {
-  // Quiet uninstall skips the confirmation prompt and the error message box.
-  bool silent=args.Length==1 && args[0]=="--uninstall-quiet";
+  // Quiet uninstall, and its worker, skip the confirmation prompt and the error message box.
+  bool silent=(args.Length==1 && args[0]=="--uninstall-quiet")||(args.Length==3 && args[0]=="--remove-worker" && args[2]=="quiet");
   bool test=args.Length==2 && (args[0]=="--test-install"||args[0]=="--test-upgrade");
   try {
    if(test) {
