@@ -8,8 +8,8 @@ using Xunit;
 static class Mono {
     static readonly string Bin = Path.Combine(AppContext.BaseDirectory, "../../../..");
     static readonly string Config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-    public static readonly string App = Path.GetFullPath(Path.Combine(Bin, "002_part/bin", Config, "net48/LiteCAD-DXF.exe"));
-    public static readonly string Setup = Path.GetFullPath(Path.Combine(Bin, "001_part/bin", Config, "net48/LiteCAD-DXF-Setup.exe"));
+    public static readonly string App = Path.GetFullPath(Path.Combine(Bin, "LiteCAD-DXF/bin", Config, "net48/LiteCAD-DXF.exe"));
+    public static readonly string Setup = Path.GetFullPath(Path.Combine(Bin, "LiteCAD-DXF-Setup/bin", Config, "net48/LiteCAD-DXF-Setup.exe"));
 
     public static string NewHome() => Directory.CreateTempSubdirectory("litecad-home-").FullName;
 
