@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Cache;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -54,12 +53,11 @@ internal static class LiteCad {
 			server = new TcpListener(IPAddress.Loopback, port);
 			server.ExclusiveAddressUse = true;
 			server.Start(16);
-			TcpListener started = server;
 			string host = "127.0.0.1:" + port;
 			Thread listener = new Thread(delegate() {
 				try {
 					while (true) {
-						TcpClient client = started.AcceptTcpClient();
+						TcpClient client = server.AcceptTcpClient();
 						// At most 12 requests are handled at once; extra connections are closed
 						// immediately instead of queued.
 						if (!Clients.Wait(0)) { client.Close(); continue; }
@@ -217,8 +215,8 @@ internal static class LiteCad {
 	private static void Send(NetworkStream wire, string status, string type, byte[] body, bool head) {
 		// Every response carries the security headers and Connection: close, since each connection
 		// serves one request.
-		byte[] head8 = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: " + type + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\nCache-Control: no-cache\r\n" + Security + "\r\n");
-		wire.Write(head8, 0, head8.Length); if (!head && body.Length > 0) { wire.Write(body, 0, body.Length); }
+		byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: " + type + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\nCache-Control: no-cache\r\n" + Security + "\r\n");
+		wire.Write(header, 0, header.Length); if (!head && body.Length > 0) { wire.Write(body, 0, body.Length); }
 	}
 	private static void Notice(string message) { MessageBox.Show(message, Title, MessageBoxButtons.OK, MessageBoxIcon.Information); }
 }
